@@ -263,7 +263,7 @@ public partial class App : WinApplication
         if (tray is not null)
             tray.Text = ("افرا دسکتاپ — " + value).Replace('\n', ' ')[..Math.Min(63, ("افرا دسکتاپ — " + value).Length)];
         // Any status that starts with the disconnected prefix also closes all call popups.
-        if (value.StartsWith("اتصال قطع", StringComparison.Ordinal))
+        if (value.StartsWith(DesktopText.DisconnectedPrefix, StringComparison.Ordinal))
             ClearPopups();
     }
 

@@ -59,7 +59,7 @@ public sealed class DesktopConnection
             ?? throw new InvalidOperationException("اطلاعات حساب از سرور دریافت نشد.");
     }
     void Connected(Contracts.DesktopIdentity user) => Status?.Invoke(
-        $"{"متصل به"} {user.Name} — داخلی: {
+        $"{DesktopText.ConnectedPrefix} {user.Name} — داخلی: {
             (string.IsNullOrWhiteSpace(user.Extension) ? "تعیین نشده" : "\u200E" + user.Extension + "\u200E")
         }");
     async Task RunAsync(string url, string token, CancellationToken ct)
