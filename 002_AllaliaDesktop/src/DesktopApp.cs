@@ -145,8 +145,9 @@ public sealed class DesktopConnection
                     await ready.Task.WaitAsync(TimeSpan.FromSeconds(15), session.Token);
                     Connected(user);
                     maintaining = MaintainAsync(socket, http, session.Token);
-                    if (await Task.WhenAny(receiving, maintaining) == receiving)
-                        await receiving;
+                    // Whichever loop ends first is awaited, so its failure, such as a revocation
+                    // found by the keep-alive loop's identity reload, is rethrown.
+                    await await Task.WhenAny(receiving, maintaining);
                     // Reaching this line means the keep-alive loop ended or receiving returned
                     // without an error. Either way the connection is treated as lost, so the outer
                     // loop reconnects.
