@@ -13,11 +13,11 @@ public sealed class NotificationState
     /// </summary>
     public List<DesktopNotification> Accept(DesktopNotificationFeed feed)
     {
-        var seen = ReminderOccurrences.ToHashSet(); List<DesktopNotification> new_ = [];
-        foreach (var item in feed.Items) if (item.Kind != "reminder" || seen.Add(item.Id)) { new_.Add(item); if (item.Kind == "reminder") ReminderOccurrences.Add(item.Id); }
+        var seen = ReminderOccurrences.ToHashSet(); List<DesktopNotification> accepted = [];
+        foreach (var item in feed.Items) if (item.Kind != "reminder" || seen.Add(item.Id)) { accepted.Add(item); if (item.Kind == "reminder") ReminderOccurrences.Add(item.Id); }
         NotificationCursor = Math.Max(NotificationCursor, feed.NotificationCursor); ReferralCursor = Math.Max(ReferralCursor, feed.ReferralCursor);
         var active = feed.Items.Where(x => x.Kind == "reminder").Select(x => x.Id).ToHashSet(); ReminderOccurrences.RemoveAll(x => !active.Contains(x));
-        return new_;
+        return accepted;
     }
     /// <summary>
     /// Each url and token pair gets its own file.
