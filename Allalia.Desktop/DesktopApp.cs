@@ -103,7 +103,7 @@ public sealed class DesktopConnection
             }
             catch (Exception error)
             {
-                Status?.Invoke("دریافت اعلان\u200Cها انجام نشد. " + Allalia.Desktop.DesktopText.Error(error) + " تلاش مجدد…");
+                Status?.Invoke("دریافت اعلان\u200Cها انجام نشد. " + DesktopText.Error(error) + " تلاش مجدد…");
             }
             try { await Task.Delay(TimeSpan.FromSeconds(20), session.Token); }
             catch (OperationCanceledException) { return; }
@@ -151,7 +151,7 @@ public sealed class DesktopConnection
                     // Reaching this line means the keep-alive loop ended or receiving returned
                     // without an error. Either way the connection is treated as lost, so the outer
                     // loop reconnects.
-                    throw new System.Net.WebSockets.WebSocketException("Call connection closed.");
+                    throw new WebSocketException("Call connection closed.");
                 }
                 catch (Exception error)
                 {
@@ -175,7 +175,7 @@ public sealed class DesktopConnection
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
             catch (Exception error)
             {
-                Status?.Invoke("اتصال قطع است. " + Allalia.Desktop.DesktopText.Error(error) + " تلاش مجدد…");
+                Status?.Invoke("اتصال قطع است. " + DesktopText.Error(error) + " تلاش مجدد…");
             }
             try { await Task.Delay(TimeSpan.FromSeconds(10), ct); } catch (OperationCanceledException) { return; }
         }
@@ -192,10 +192,10 @@ public sealed class DesktopConnection
             // it, is cancelled. That ends this connection and leads to a reconnect.
             idle.CancelAfter(TimeSpan.FromSeconds(handshake ? 45 : 15));
             var received = await socket.ReceiveAsync(buffer.AsMemory(), idle.Token);
-            if (received.MessageType == System.Net.WebSockets.WebSocketMessageType.Close)
-                throw new System.Net.WebSockets.WebSocketException("Server closed the call connection.");
-            if (received.MessageType != System.Net.WebSockets.WebSocketMessageType.Text)
-                throw new System.Net.WebSockets.WebSocketException("Unexpected desktop message format.");
+            if (received.MessageType == WebSocketMessageType.Close)
+                throw new WebSocketException("Server closed the call connection.");
+            if (received.MessageType != WebSocketMessageType.Text)
+                throw new WebSocketException("Unexpected desktop message format.");
             // A single frame may yield no complete message or several, and each returned text is
             // handled separately.
             foreach (string text in records.Append(buffer.AsSpan(0, received.Count)))
@@ -207,7 +207,7 @@ public sealed class DesktopConnection
                 if (!handshake)
                 {
                     if (root.TryGetProperty("error", out var error))
-                        throw new System.Net.WebSockets.WebSocketException(error.GetString());
+                        throw new WebSocketException(error.GetString());
                     handshake = true;
                     ready.TrySetResult();
                     continue;
@@ -216,7 +216,7 @@ public sealed class DesktopConnection
                 // In SignalR, type 7 is Close and type 1 is Invocation. Other types, such as
                 // pings, are ignored.
                 if (kind == 7)
-                    throw new System.Net.WebSockets.WebSocketException("Server ended the call connection.");
+                    throw new WebSocketException("Server ended the call connection.");
                 if (kind != 1) continue;
                 string target = root.GetProperty("target").GetString()!;
                 if (target == "DeviceRevoked")
@@ -248,7 +248,7 @@ public sealed class DesktopConnection
     {
         // Each SignalR JSON message is terminated by the 0x1E record separator.
         ReadOnlyMemory<byte> data = Encoding.UTF8.GetBytes(json + '\u001e');
-        return socket.SendAsync(data, System.Net.WebSockets.WebSocketMessageType.Text, true, ct).AsTask();
+        return socket.SendAsync(data, WebSocketMessageType.Text, true, ct).AsTask();
     }
 }
 public static class DesktopHttp
@@ -278,7 +278,7 @@ public sealed class DesktopSettings
                 ? new()
                 : JsonSerializer.Deserialize<DesktopSettings>(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser)) ?? new();
         }
-        catch (Exception error) when (error is IOException or System.Security.Cryptography.CryptographicException or JsonException)
+        catch (Exception error) when (error is IOException or CryptographicException or JsonException)
         {
             return new();
         }
